@@ -17,8 +17,8 @@ static class JT7Friends
     /// <summary>
     /// All server calls are built from this base, so the path is appended directly.
     /// </summary>
-    internal const string Server = "https://online-service.example";
-    static readonly string Saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+    internal static readonly string Server = Environment.GetEnvironmentVariable("ZALLANEX_SERVER") ?? "https://online-service.example";
+    internal static readonly string Saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                                 @"Playtime_Multiplayer\Saved");
     static LauncherForm form;
     static NotifyIcon tray;

@@ -593,7 +593,7 @@ class LauncherForm : Form {
   }
 
   private void Extract(Tile tile, string zip, string root, bool stripTop, double from) {
-    root = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+    root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     Directory.CreateDirectory(root);
     using (ZipArchive archive = ZipFile.OpenRead(zip)) {
       List<ZipArchiveEntry> files = archive.Entries.Where(en => !en.FullName.EndsWith("/")).ToList();
@@ -658,7 +658,7 @@ class LauncherForm : Form {
     string list = Path.Combine(root, "QUABELOR", "removed.txt");
     if (!File.Exists(list))
       return;
-    root = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+    root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     foreach (string raw in File.ReadAllLines(list)) {
       string line = raw.Trim().Replace('\\', '/');
       string[] parts = line.TrimEnd('/').Split('/');
@@ -764,8 +764,8 @@ class LauncherForm : Form {
       SetStatus(L.T("{0} is already in {1}", game.Name, from));
       return;
     }
-    if (from.StartsWith(Path.GetFullPath(target).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) ||
-        Path.GetFullPath(target).StartsWith(from + "\\", StringComparison.OrdinalIgnoreCase)) {
+    if (from.StartsWith(Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+        Path.GetFullPath(target).StartsWith(from + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
       SetStatus(L.T("Pick a folder outside the game's own folder."));
       return;
     }

@@ -1,0 +1,193 @@
+// Stand-in for QUABELOR Online, the launcher's online service, on 127.0.0.1 for runs and tries on this machine.
+// State lives in memory. Usage: mono OnlineService.exe PORT FILES_FOLDER name=token [name=token ...]
+// Calls: friends, invites, lobbies, cloud saves, /releases (FILES_FOLDER/releases.json), /launcher (the version of
+// FILES_FOLDER/ZallaNex.exe), and a download host for FILES_FOLDER at /files/NAME (GET, HEAD, ETag, Range).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Web.Script.Serialization;
+
+class OnlineService
+{
+    class Lobby { public string Id, Host, Mode, Version, Address; public object Port; }
+    class Invite { public string From; public long Created; public Lobby Lobby; }
+    class Save { public long Modified; public string Data; }
+
+    static readonly Dictionary<string, string> accounts = new Dictionary<string, string>();   // token -> name
+    static readonly HashSet<string> friendships = new HashSet<string>();                       // "a|b", a < b
+    static readonly HashSet<string> requests = new HashSet<string>();                          // "from|to"
+    static readonly Dictionary<string, Lobby> lobbies = new Dictionary<string, Lobby>();        // host -> lobby
+    static readonly Dictionary<string, Invite> inviteTo = new Dictionary<string, Invite>();     // "to|from" -> invite
+    static readonly Dictionary<string, Dictionary<string, Save>> saves = new Dictionary<string, Dictionary<string, Save>>();
+    static readonly Dictionary<string, DateTime> seen = new Dictionary<string, DateTime>();
+    static readonly JavaScriptSerializer js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    static string files;
+    static int lobbyCount;
+
+    class Fail : Exception { public int Code; public Fail(int code, string text) : base(text) { Code = code; } }
+
+    static void Main(string[] args)
+    {
+        files = Path.GetFullPath(args[1]);
+        foreach (string a in args.Skip(2)) accounts[a.Substring(a.IndexOf('=') + 1)] = a.Substring(0, a.IndexOf('='));
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
+        listener.Start();
+        Console.WriteLine("QUABELOR Online stand-in on http://127.0.0.1:" + args[0] + "/");
+        while (true) {
+            var ctx = listener.GetContext();
+            try {
+                Handle(ctx);
+            } catch (Fail f) {
+                Send(ctx, f.Code, new Dictionary<string, object> { {"error", f.Message} });
+            } catch (Exception e) {
+                Send(ctx, 400, new Dictionary<string, object> { {"error", e.Message} });
+            }
+        }
+    }
+
+    static void Send(HttpListenerContext ctx, int code, object body)
+    {
+        byte[] data = Encoding.UTF8.GetBytes(js.Serialize(body));
+        ctx.Response.StatusCode = code;
+        ctx.Response.ContentType = "application/json";
+        ctx.Response.ContentLength64 = data.Length;
+        ctx.Response.OutputStream.Write(data, 0, data.Length);
+        ctx.Response.Close();
+    }
+
+    static string Pair(string a, string b) { return string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a; }
+
+    static void Handle(HttpListenerContext ctx)
+    {
+        string method = ctx.Request.HttpMethod, path = ctx.Request.Url.AbsolutePath;
+        if (path.StartsWith("/files/")) { ServeFile(ctx, Uri.UnescapeDataString(path.Substring(7))); return; }
+        if (path == "/releases") {
+            string list = Path.Combine(files, "releases.json");
+            Send(ctx, 200, js.DeserializeObject(File.Exists(list) ? File.ReadAllText(list) : "{\"releases\":[]}"));
+            return;
+        }
+        if (path == "/launcher") {
+            string exe = Path.Combine(files, "ZallaNex.exe");
+            if (!File.Exists(exe)) throw new Fail(404, "No launcher is published.");
+            Send(ctx, 200, new Dictionary<string, object> {
+                {"version", AssemblyName.GetAssemblyName(exe).Version.ToString()},
+                {"url", "http://" + ctx.Request.Url.Authority + "/files/ZallaNex.exe"} });
+            return;
+        }
+
+        string auth = ctx.Request.Headers["Authorization"] ?? "", me;
+        if (!auth.StartsWith("Bearer ") || !accounts.TryGetValue(auth.Substring(7), out me)) throw new Fail(401, "Sign in first.");
+        seen[me] = DateTime.UtcNow;
+        var body = new Dictionary<string, object>();
+        if (ctx.Request.HasEntityBody)
+            using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+                body = js.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object> ?? body;
+        string other = body.ContainsKey("username") ? Convert.ToString(body["username"]) : null;
+        var ok = new Dictionary<string, object>();
+
+        if (method == "GET" && path == "/friends") {
+            var mine = friendships.Select(p => p.Split('|')).Where(p => p.Contains(me)).Select(p => p[0] == me ? p[1] : p[0]);
+            Send(ctx, 200, new Dictionary<string, object> {
+                {"friends", mine.Select(f => new Dictionary<string, object> {
+                    {"username", f}, {"online", seen.ContainsKey(f) && DateTime.UtcNow - seen[f] < TimeSpan.FromMinutes(1)},
+                    {"level", 1}, {"status", lobbies.ContainsKey(f) ? "hosting a lobby" : "in the menu"},
+                    {"badge", ""}, {"youtube", ""}, {"x", ""} }).ToArray()},
+                {"requests", new Dictionary<string, object> {
+                    {"incoming", requests.Where(r => r.EndsWith("|" + me)).Select(r => r.Split('|')[0]).ToArray()},
+                    {"outgoing", requests.Where(r => r.StartsWith(me + "|")).Select(r => r.Split('|')[1]).ToArray()} }} });
+        } else if (method == "POST" && path == "/friends/add") {
+            if (!accounts.ContainsValue(other)) throw new Fail(404, "No player is called " + other + ".");
+            if (other == me) throw new Fail(400, "That's you.");
+            if (requests.Remove(other + "|" + me) || friendships.Contains(Pair(me, other))) friendships.Add(Pair(me, other));
+            else requests.Add(me + "|" + other);
+            Send(ctx, 200, new Dictionary<string, object> { {"state", friendships.Contains(Pair(me, other)) ? "friends" : "requested"} });
+        } else if (method == "POST" && path == "/friends/accept") {
+            if (!requests.Remove(other + "|" + me)) throw new Fail(404, other + " didn't ask to be friends.");
+            friendships.Add(Pair(me, other));
+            Send(ctx, 200, ok);
+        } else if (method == "POST" && path == "/friends/remove") {
+            friendships.Remove(Pair(me, other));
+            requests.Remove(me + "|" + other);
+            requests.Remove(other + "|" + me);
+            Send(ctx, 200, ok);
+        } else if (method == "POST" && path == "/friends/invite") {
+            Lobby lobby;
+            if (!lobbies.TryGetValue(me, out lobby)) throw new Fail(409, "Host a lobby first.");
+            if (!friendships.Contains(Pair(me, other))) throw new Fail(403, other + " isn't your friend.");
+            inviteTo[other + "|" + me] = new Invite { From = me, Created = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Lobby = lobby };
+            Send(ctx, 200, ok);
+        } else if (method == "GET" && path == "/invites") {
+            Lobby hosting;
+            lobbies.TryGetValue(me, out hosting);
+            Send(ctx, 200, new Dictionary<string, object> {
+                {"invites", inviteTo.Where(i => i.Key.StartsWith(me + "|")).Select(i => new Dictionary<string, object> {
+                    {"from", i.Value.From}, {"created", i.Value.Created}, {"lobby", Short(i.Value.Lobby)} }).ToArray()},
+                {"hosting", hosting == null ? null : Short(hosting)} });
+        } else if (method == "POST" && path == "/invites/dismiss") {
+            inviteTo.Remove(me + "|" + Convert.ToString(body["from"]));
+            Send(ctx, 200, ok);
+        } else if (method == "POST" && path == "/lobbies") {
+            var lobby = new Lobby { Id = "L" + (++lobbyCount), Host = me, Mode = Convert.ToString(body["mode"]),
+                                    Version = Convert.ToString(body["version"]), Address = Convert.ToString(body["address"]), Port = body["port"] };
+            lobbies[me] = lobby;
+            Send(ctx, 200, new Dictionary<string, object> { {"lobby", Short(lobby)} });
+        } else if (method == "POST" && path.StartsWith("/lobbies/") && path.EndsWith("/join")) {
+            string id = path.Substring(9, path.Length - 14);
+            Lobby lobby = lobbies.Values.FirstOrDefault(l => l.Id == id);
+            if (lobby == null) throw new Fail(404, "That lobby has closed.");
+            Send(ctx, 200, new Dictionary<string, object> { {"lobby", new Dictionary<string, object> { {"address", lobby.Address}, {"port", lobby.Port} }} });
+        } else if (path == "/saves" || path.StartsWith("/saves/")) {
+            if (!saves.ContainsKey(me)) saves[me] = new Dictionary<string, Save>();
+            var mine = saves[me];
+            string name = path.Length > 7 ? Uri.UnescapeDataString(path.Substring(7)) : null;
+            if (method == "GET" && name == null)
+                Send(ctx, 200, new Dictionary<string, object> { {"saves", mine.Select(s => new Dictionary<string, object> {
+                    {"name", s.Key}, {"modified", s.Value.Modified}, {"size", Convert.FromBase64String(s.Value.Data).Length} }).ToArray()} });
+            else if (method == "GET") {
+                if (!mine.ContainsKey(name)) throw new Fail(404, "No save called " + name + ".");
+                Send(ctx, 200, new Dictionary<string, object> { {"name", name}, {"modified", mine[name].Modified}, {"data", mine[name].Data} });
+            } else if (method == "POST" && name != null) {
+                Convert.FromBase64String(Convert.ToString(body["data"]));
+                mine[name] = new Save { Modified = Convert.ToInt64(body["modified"]), Data = Convert.ToString(body["data"]) };
+                Send(ctx, 200, ok);
+            } else throw new Fail(405, "Not a saves call.");
+        } else throw new Fail(404, "No such call: " + method + " " + path);
+    }
+
+    static Dictionary<string, object> Short(Lobby l)
+    {
+        return new Dictionary<string, object> { {"id", l.Id}, {"mode", l.Mode}, {"version", l.Version} };
+    }
+
+    static void ServeFile(HttpListenerContext ctx, string name)
+    {
+        string file = Path.GetFullPath(Path.Combine(files, name));
+        if (!file.StartsWith(files + Path.DirectorySeparatorChar) || !File.Exists(file)) throw new Fail(404, "No such file.");
+        var info = new FileInfo(file);
+        var res = ctx.Response;
+        res.Headers["ETag"] = "\"" + info.Length.ToString("x") + "-" + info.LastWriteTimeUtc.Ticks.ToString("x") + "\"";
+        res.Headers["Accept-Ranges"] = "bytes";
+        res.ContentType = file.EndsWith(".zip") ? "application/zip" : "application/octet-stream";
+        long from = 0;
+        string range = ctx.Request.Headers["Range"];
+        if (range != null && range.StartsWith("bytes=")) {
+            from = long.Parse(range.Substring(6).Split('-')[0]);
+            if (from >= info.Length) { res.StatusCode = 416; res.Close(); return; }
+            res.StatusCode = 206;
+            res.Headers["Content-Range"] = "bytes " + from + "-" + (info.Length - 1) + "/" + info.Length;
+        }
+        res.ContentLength64 = info.Length - from;
+        if (ctx.Request.HttpMethod != "HEAD") {
+            using (var stream = File.OpenRead(file)) {
+                stream.Seek(from, SeekOrigin.Begin);
+                stream.CopyTo(res.OutputStream);
+            }
+        }
+        res.Close();
+    }
+}
