@@ -39,6 +39,8 @@ static class JT7Friends
         // The tray icon is hidden before it is disposed, so no icon is left in the tray after
         // exit.
         owner.FormClosed += (s, e) => { tray.Visible = false; tray.Dispose(); };
+        // Mono's Application.Exit (the restart after a language change) skips FormClosed, so application exit hides it too.
+        Application.ApplicationExit += (s, e) => { tray.Visible = false; tray.Dispose(); };
 
         timer = new System.Windows.Forms.Timer { Interval = 20000 };
         timer.Tick += (s, e) => CheckInvites();

@@ -177,7 +177,7 @@ class ToyBtn : Button {
   }
 }
 
-// The dark context menus.
+// The dark context menus; a checked item (the current language) shows in yellow.
 class ToyMenuRenderer : ToolStripProfessionalRenderer {
   protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e) {
     using (var brush = new SolidBrush(Theme.Card))
@@ -195,10 +195,8 @@ class ToyMenuRenderer : ToolStripProfessionalRenderer {
   }
 
   protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e) {
-    e.TextColor = e.Item.Enabled ? Theme.Ink : Theme.Dim;
     var item = e.Item as ToolStripMenuItem;
-    if (item != null && item.Checked)
-      e.Text = "✓ " + e.Text;
+    e.TextColor = !e.Item.Enabled ? Theme.Dim : item != null && item.Checked ? Theme.Yellow : Theme.Ink;
     base.OnRenderItemText(e);
   }
 }

@@ -175,6 +175,7 @@ class OnlineService
         res.ContentType = file.EndsWith(".zip") ? "application/zip" : "application/octet-stream";
         long from = 0;
         string range = ctx.Request.Headers["Range"];
+        Console.WriteLine(ctx.Request.HttpMethod + " /files/" + name + (range != null ? " " + range : ""));
         if (range != null && range.StartsWith("bytes=")) {
             from = long.Parse(range.Substring(6).Split('-')[0]);
             if (from >= info.Length) { res.StatusCode = 416; res.Close(); return; }
