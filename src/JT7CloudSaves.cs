@@ -76,7 +76,7 @@ static class JT7CloudSaves
                     Upload(save.Key, save.Value);
                     count++;
                 }
-                if (count > 0) status(L.T("{0} saves went up to QUABELOR Online.", count));
+                if (count > 0) status(count == 1 ? L.T("1 save went up to QUABELOR Online.") : L.T("{0} saves went up to QUABELOR Online.", count));
             } catch {}
         });
     }

@@ -86,7 +86,7 @@ public class OnlineTests : IClassFixture<ServiceFixture>
         var done = new ManualResetEvent(false);
         JT7CloudSaves.CatchUp(text => { said.Add(text); done.Set(); });
         Assert.True(done.WaitOne(10000));
-        Assert.Equal("1 saves went up to QUABELOR Online.", said[0]);
+        Assert.Equal("1 save went up to QUABELOR Online.", said[0]);
         var got = JT7Friends.Call("GET", "/saves/Up.sav", null);
         Assert.Equal("local progress", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(JT7Friends.Str(got, "data"))));
         Assert.Single(JT7Friends.List(JT7Friends.Call("GET", "/saves", null), "saves"));
