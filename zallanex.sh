@@ -45,7 +45,8 @@ case "${1:-}" in
       Xvfb :77 -screen 0 1280x800x24 >/dev/null 2>&1 &
       sleep 1
     fi
-    pgrep -x trayer >/dev/null || { trayer --edge bottom --align right --widthtype pixel --width 120 --height 24 >/dev/null 2>&1 & }
+    tray=; for pid in $(pgrep -x trayer); do grep -qzx "DISPLAY=$DISPLAY" "/proc/$pid/environ" && tray=$pid; done
+    [ -n "$tray" ] || { trayer --edge bottom --align right --widthtype pixel --width 120 --height 24 >/dev/null 2>&1 & }
     export PATH=$stubs:$PATH ZALLANEX_SERVER=http://127.0.0.1:$port ProgramFiles=$home/ProgramFiles
     export ZALLANEX_TAILSCALE_URL=$ZALLANEX_SERVER/files/tailscale-setup.msi
     cd "$home" && exec mono ZallaNex.exe "$@"

@@ -2,11 +2,13 @@
 // State lives in memory. Usage: mono OnlineService.exe PORT FILES_FOLDER name=token [name=token ...]
 // Calls: friends, invites, lobbies, cloud saves, /releases (FILES_FOLDER/releases.json), /launcher (the version of
 // FILES_FOLDER/ZallaNex.exe), and a download host for FILES_FOLDER at /files/NAME (GET, HEAD, ETag, Range).
+// It speaks plain HTTP/1.1 over a TcpListener, since Mono's HttpListener refuses a POST without Content-Length (Mono's client sends none).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -34,38 +36,86 @@ class OnlineService
     {
         files = Path.GetFullPath(args[1]);
         foreach (string a in args.Skip(2)) accounts[a.Substring(a.IndexOf('=') + 1)] = a.Substring(0, a.IndexOf('='));
-        var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
+        var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
         listener.Start();
         Console.WriteLine("QUABELOR Online stand-in on http://127.0.0.1:" + args[0] + "/");
         while (true) {
-            var ctx = listener.GetContext();
+            var client = listener.AcceptTcpClient();
+            System.Threading.ThreadPool.QueueUserWorkItem(_ => Process(client));
+        }
+    }
+
+    // One request and its answer on a connection, then the connection closes.
+    class Exchange
+    {
+        public string Method, Path, Host;
+        public readonly Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public byte[] Body = new byte[0];
+        public readonly NetworkStream Stream;
+
+        public Exchange(TcpClient client)
+        {
+            Stream = client.GetStream();
+            string[] first = Line().Split(' ');
+            Method = first[0];
+            Path = first[1].Split('?')[0];
+            for (string line = Line(); line != ""; line = Line())
+                Headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
+            Host = Headers.ContainsKey("Host") ? Headers["Host"] : "127.0.0.1";
+            string length;
+            if (Headers.TryGetValue("Content-Length", out length)) {
+                Body = new byte[int.Parse(length)];
+                for (int at = 0, read; at < Body.Length; at += read)
+                    if ((read = Stream.Read(Body, at, Body.Length - at)) == 0) throw new IOException("The request ended early.");
+            }
+        }
+
+        string Line()
+        {
+            var line = new StringBuilder();
+            for (int b = Stream.ReadByte(); b != '\n'; b = Stream.ReadByte()) {
+                if (b < 0) throw new IOException("The request ended early.");
+                if (b != '\r') line.Append((char)b);
+            }
+            return line.ToString();
+        }
+
+        public void Reply(int status, string type, long length, string extra)
+        {
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " " + (status < 300 ? "OK" : "Error") + "\r\nContent-Type: " + type +
+                "\r\nContent-Length: " + length + "\r\nConnection: close\r\n" + extra + "\r\n");
+            Stream.Write(head, 0, head.Length);
+        }
+    }
+
+    // Downloads run side by side; the other calls take turns on the shared state.
+    static void Process(TcpClient client)
+    {
+        using (client) {
+            Exchange ex = null;
             try {
-                Handle(ctx);
-            } catch (Fail f) {
-                Send(ctx, f.Code, new Dictionary<string, object> { {"error", f.Message} });
+                ex = new Exchange(client);
+                if (ex.Path.StartsWith("/files/")) ServeFile(ex, Uri.UnescapeDataString(ex.Path.Substring(7)));
+                else lock (accounts) Handle(ex);
             } catch (Exception e) {
-                Send(ctx, 400, new Dictionary<string, object> { {"error", e.Message} });
+                Console.WriteLine((ex != null ? ex.Method + " " + ex.Path + ": " : "") + e.Message);
+                try { Send(ex, e is Fail ? ((Fail)e).Code : 400, new Dictionary<string, object> { {"error", e.Message} }); } catch {}
             }
         }
     }
 
-    static void Send(HttpListenerContext ctx, int code, object body)
+    static void Send(Exchange ex, int code, object body)
     {
         byte[] data = Encoding.UTF8.GetBytes(js.Serialize(body));
-        ctx.Response.StatusCode = code;
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.ContentLength64 = data.Length;
-        ctx.Response.OutputStream.Write(data, 0, data.Length);
-        ctx.Response.Close();
+        ex.Reply(code, "application/json", data.Length, "");
+        ex.Stream.Write(data, 0, data.Length);
     }
 
     static string Pair(string a, string b) { return string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a; }
 
-    static void Handle(HttpListenerContext ctx)
+    static void Handle(Exchange ctx)
     {
-        string method = ctx.Request.HttpMethod, path = ctx.Request.Url.AbsolutePath;
-        if (path.StartsWith("/files/")) { ServeFile(ctx, Uri.UnescapeDataString(path.Substring(7))); return; }
+        string method = ctx.Method, path = ctx.Path;
         if (path == "/releases") {
             string list = Path.Combine(files, "releases.json");
             Send(ctx, 200, js.DeserializeObject(File.Exists(list) ? File.ReadAllText(list) : "{\"releases\":[]}"));
@@ -76,17 +126,16 @@ class OnlineService
             if (!File.Exists(exe)) throw new Fail(404, "No launcher is published.");
             Send(ctx, 200, new Dictionary<string, object> {
                 {"version", AssemblyName.GetAssemblyName(exe).Version.ToString()},
-                {"url", "http://" + ctx.Request.Url.Authority + "/files/ZallaNex.exe"} });
+                {"url", "http://" + ctx.Host + "/files/ZallaNex.exe"} });
             return;
         }
 
-        string auth = ctx.Request.Headers["Authorization"] ?? "", me;
+        string auth = ctx.Headers.ContainsKey("Authorization") ? ctx.Headers["Authorization"] : "", me;
         if (!auth.StartsWith("Bearer ") || !accounts.TryGetValue(auth.Substring(7), out me)) throw new Fail(401, "Sign in first.");
         seen[me] = DateTime.UtcNow;
         var body = new Dictionary<string, object>();
-        if (ctx.Request.HasEntityBody)
-            using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-                body = js.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object> ?? body;
+        if (ctx.Body.Length > 0)
+            body = js.DeserializeObject(Encoding.UTF8.GetString(ctx.Body)) as Dictionary<string, object> ?? body;
         string other = body.ContainsKey("username") ? Convert.ToString(body["username"]) : null;
         var ok = new Dictionary<string, object>();
 
@@ -164,31 +213,26 @@ class OnlineService
         return new Dictionary<string, object> { {"id", l.Id}, {"mode", l.Mode}, {"version", l.Version} };
     }
 
-    static void ServeFile(HttpListenerContext ctx, string name)
+    static void ServeFile(Exchange ex, string name)
     {
         string file = Path.GetFullPath(Path.Combine(files, name));
         if (!file.StartsWith(files + Path.DirectorySeparatorChar) || !File.Exists(file)) throw new Fail(404, "No such file.");
         var info = new FileInfo(file);
-        var res = ctx.Response;
-        res.Headers["ETag"] = "\"" + info.Length.ToString("x") + "-" + info.LastWriteTimeUtc.Ticks.ToString("x") + "\"";
-        res.Headers["Accept-Ranges"] = "bytes";
-        res.ContentType = file.EndsWith(".zip") ? "application/zip" : "application/octet-stream";
+        string range, headers = "ETag: \"" + info.Length.ToString("x") + "-" + info.LastWriteTimeUtc.Ticks.ToString("x") + "\"\r\nAccept-Ranges: bytes\r\n";
+        ex.Headers.TryGetValue("Range", out range);
+        Console.WriteLine(ex.Method + " /files/" + name + (range != null ? " " + range : ""));
         long from = 0;
-        string range = ctx.Request.Headers["Range"];
-        Console.WriteLine(ctx.Request.HttpMethod + " /files/" + name + (range != null ? " " + range : ""));
         if (range != null && range.StartsWith("bytes=")) {
             from = long.Parse(range.Substring(6).Split('-')[0]);
-            if (from >= info.Length) { res.StatusCode = 416; res.Close(); return; }
-            res.StatusCode = 206;
-            res.Headers["Content-Range"] = "bytes " + from + "-" + (info.Length - 1) + "/" + info.Length;
+            if (from >= info.Length) { ex.Reply(416, "text/plain", 0, headers); return; }
+            headers += "Content-Range: bytes " + from + "-" + (info.Length - 1) + "/" + info.Length + "\r\n";
         }
-        res.ContentLength64 = info.Length - from;
-        if (ctx.Request.HttpMethod != "HEAD") {
+        ex.Reply(from > 0 ? 206 : 200, file.EndsWith(".zip") ? "application/zip" : "application/octet-stream", info.Length - from, headers);
+        if (ex.Method != "HEAD") {
             using (var stream = File.OpenRead(file)) {
                 stream.Seek(from, SeekOrigin.Begin);
-                stream.CopyTo(res.OutputStream);
+                stream.CopyTo(ex.Stream);
             }
         }
-        res.Close();
     }
 }
