@@ -10,7 +10,6 @@ class Tile : Control {
   public double Progress = -1d;
   public string Note;
   private Image icon;
-  private bool hover;
 
   public Tile(Game game) {
     Game = game;
@@ -50,23 +49,11 @@ class Tile : Control {
       old.Dispose();
   }
 
-  protected override void OnMouseEnter(EventArgs e) {
-    hover = true;
-    Invalidate();
-    base.OnMouseEnter(e);
-  }
-
-  protected override void OnMouseLeave(EventArgs e) {
-    hover = false;
-    Invalidate();
-    base.OnMouseLeave(e);
-  }
-
   protected override void OnPaint(PaintEventArgs e) {
     Graphics g = e.Graphics;
     g.SmoothingMode = SmoothingMode.AntiAlias;
     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-    using (var card = new SolidBrush(hover ? ControlPaint.Light(Theme.Card, 0.2f) : Theme.Card))
+    using (var card = new SolidBrush(Theme.Card))
       g.FillRectangle(card, ClientRectangle);
     using (var edge = new Pen(Game.Exists ? Theme.Yellow : Theme.Line, 2f))
       g.DrawRectangle(edge, 1, 1, Width - 3, Height - 3);
