@@ -1012,7 +1012,7 @@ class LauncherForm : Form {
     if (what == "log") {
       foreach (Control parent in form.Controls) {
         foreach (Control child in parent.Controls) {
-          if (child is ToyBtn) {
+          if (child is ToyBtn && child.Name == "UpdateLogButton") {
             ((ToyBtn)child).PerformClick();
             break;
           }
@@ -1034,6 +1034,7 @@ class LauncherForm : Form {
       }
       shot.Save(png, ImageFormat.Png);
     }
+    form.Close();
     form.Dispose();
   }
 
