@@ -122,7 +122,7 @@ public class GameTests
         Assert.Equal("[player's own]", File.ReadAllText(mine));
     }
 
-    static ZipArchive Zip(string release)
+    static byte[] ZipBytes(string release)
     {
         var data = new MemoryStream();
         using (var zip = new ZipArchive(data, ZipArchiveMode.Create, true)) {
@@ -130,8 +130,43 @@ public class GameTests
                 using (var w = new StreamWriter(zip.CreateEntry("Top/QUABELOR/release.json").Open())) w.Write(release);
             using (var w = new StreamWriter(zip.CreateEntry("Top/Playtime_Multiplayer.exe").Open())) w.Write("exe");
         }
-        data.Position = 0;
-        return new ZipArchive(data, ZipArchiveMode.Read);
+        return data.ToArray();
+    }
+
+    static ZipArchive Zip(string release) { return new ZipArchive(new MemoryStream(ZipBytes(release)), ZipArchiveMode.Read); }
+
+    // The launcher's window as the program opens it; Close (not Dispose) runs its FormClosed, which takes the tray icon away.
+    internal static LauncherForm Launcher()
+    {
+        var form = new LauncherForm();
+        form.Show();
+        return form;
+    }
+
+    [Fact]
+    public void InstallDropsTheZipsTopFolderAndRefusesAnOlderRelease()
+    {
+        string dir = Folder(), zip = Path.Combine(dir, "game.zip"), install = Path.Combine(dir, "PT"), exe = Path.Combine(install, "Playtime_Multiplayer.exe");
+        MethodInfo extract = typeof(LauncherForm).GetMethod("Extract", BindingFlags.NonPublic | BindingFlags.Instance);
+        InstallPlaces.Set("Project Playtime Multiplayer", install);
+        LauncherForm form = Launcher();
+        try {
+            Tile tile = form.Controls.Cast<System.Windows.Forms.Control>().SelectMany(c => c.Controls.OfType<Tile>()).Single(t => t.Game.IsPlaytime);
+            Assert.Equal(install, tile.Game.Install);
+            File.WriteAllBytes(zip, ZipBytes("{\"version\": \"1.1.0\"}"));
+            extract.Invoke(form, new object[] { tile, zip, install, true, 0.9 });
+            Assert.Equal("exe", File.ReadAllText(exe));
+            Assert.False(Directory.Exists(Path.Combine(install, "Top")));
+            File.WriteAllText(Path.Combine(install, "QUABELOR", "release.json"), "{\"version\": \"1.2.0\"}");
+            File.WriteAllText(exe, "mine");
+            var refused = Assert.Throws<TargetInvocationException>(() => extract.Invoke(form, new object[] { tile, zip, install, true, 0.9 }));
+            Assert.IsType<InvalidDataException>(refused.InnerException);
+            Assert.Contains("older than your installed version (1.2.0)", refused.InnerException.Message);
+            Assert.Equal("mine", File.ReadAllText(exe));
+            Assert.Equal("{\"version\": \"1.2.0\"}", File.ReadAllText(Path.Combine(install, "QUABELOR", "release.json")));
+        } finally {
+            form.Close();
+        }
     }
 
     [Fact]
@@ -144,8 +179,6 @@ public class GameTests
         GameReleaseGuard.Validate(Zip(null), root, "Top/");
         GameReleaseGuard.Validate(Zip("{\"version\": \"1.3.0\", \"features\": [\"battle-royale\"]}"), root, "Top/");
         Assert.Contains("invalid version", Assert.Throws<InvalidDataException>(() => GameReleaseGuard.Validate(Zip("{\"version\": \"new\"}"), root, "Top/")).Message);
-        Assert.Contains("older than your installed version (1.2.0)",
-            Assert.Throws<InvalidDataException>(() => GameReleaseGuard.Validate(Zip("{\"version\": \"1.1.9\", \"features\": [\"battle-royale\"]}"), root, "Top/")).Message);
         Assert.Contains("Battle Royale", Assert.Throws<InvalidDataException>(() => GameReleaseGuard.Validate(Zip("{\"version\": \"1.3.0\"}"), root, "Top/")).Message);
     }
 

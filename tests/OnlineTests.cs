@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // Runs the online-service stand-in (stubs/) on the port of ZALLANEX_SERVER, which the test command sets.
@@ -23,13 +26,13 @@ public class ServiceFixture : IDisposable
         }
     }
 
-    public void Dispose() { service.Kill(); }
+    public void Dispose() { service.Kill(); service.WaitForExit(); }
 }
 
 public class OnlineTests : IClassFixture<ServiceFixture>
 {
     readonly ServiceFixture fixture;
-    static readonly string SessionFile = Path.Combine(JT7Friends.Saved, "QUABELOR_online_session.txt");
+    internal static readonly string SessionFile = Path.Combine(JT7Friends.Saved, "QUABELOR_online_session.txt");
     static readonly string Saves = Path.Combine(JT7Friends.Saved, "SaveGames");
 
     public OnlineTests(ServiceFixture fixture)
@@ -39,10 +42,30 @@ public class OnlineTests : IClassFixture<ServiceFixture>
         foreach (string f in Directory.GetFiles(Saves)) File.Delete(f);
     }
 
-    static void SignIn(string name, string token)
+    internal static void SignIn(string name, string token)
     {
         Directory.CreateDirectory(JT7Friends.Saved);
         File.WriteAllText(SessionFile, "name=" + name + "\ntoken=" + token + " \r\n");
+    }
+
+    // Runs the windows' messages, as the program's loop does, until done() holds or the seconds pass.
+    internal static bool Pump(Func<bool> done, int seconds = 10)
+    {
+        for (DateTime until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(30)) {
+            Application.DoEvents();
+            if (done()) return true;
+        }
+        return false;
+    }
+
+    static IEnumerable<Control> All(Control parent)
+    {
+        return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    }
+
+    static bool Friends(string who)
+    {
+        return JT7Friends.List(JT7Friends.Call("GET", "/friends", null), "friends").Any(f => JT7Friends.Str(f, "username") == who);
     }
 
     static long Unix(DateTime utc) { return (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; }
@@ -57,6 +80,27 @@ public class OnlineTests : IClassFixture<ServiceFixture>
         SignIn("alice", "alice-token");
         Assert.Equal("No player is called nobody.", Assert.Throws<InvalidOperationException>(() =>
             JT7Friends.Call("POST", "/friends/add", new Dictionary<string, object> { {"username", "nobody"} })).Message);
+    }
+
+    [Fact]
+    public void FriendsWindowListsARequestAndAcceptMakesFriends()
+    {
+        SignIn("bob", "bob-token");
+        JT7Friends.Call("POST", "/friends/remove", new Dictionary<string, object> { {"username", "alice"} });
+        JT7Friends.Call("POST", "/friends/add", new Dictionary<string, object> { {"username", "alice"} });
+        SignIn("alice", "alice-token");
+        var window = new FriendsForm();
+        window.Show();
+        try {
+            Button accept = null;
+            Assert.True(Pump(() => (accept = All(window).OfType<Button>().FirstOrDefault(b => b.Text == "Accept")) != null));
+            Assert.Equal(new[] { "bob", "wants to be friends" }, accept.Parent.Controls.OfType<Label>().Select(l => l.Text));
+            Assert.False(Friends("bob"));
+            accept.PerformClick();
+            Assert.True(Pump(() => Friends("bob")));
+        } finally {
+            window.Close();
+        }
     }
 
     [Fact]
@@ -105,6 +149,70 @@ public class OnlineTests : IClassFixture<ServiceFixture>
         Assert.Equal(new[] { "Friends window", "Cloud saves" }, fetched[0].Notes);
         List<ReleaseEntry> cached = ReleaseHistory.Local();
         Assert.Equal(new[] { "1.1.0", "1.0.0" }, cached.ConvertAll(e => e.Version));
+    }
+}
+
+public class InviteTests
+{
+    static readonly string Request = Path.Combine(JT7Friends.Saved, "QUABELOR_online_request.txt");
+    static readonly FieldInfo LastInvite = typeof(JT7Friends).GetField("lastInvite", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly MethodInfo CheckInvites = typeof(JT7Friends).GetMethod("CheckInvites", BindingFlags.NonPublic | BindingFlags.Static);
+
+    static void As(string name, string path, string key, object value)
+    {
+        OnlineTests.SignIn(name, name + "-token");
+        JT7Friends.Call("POST", path, new Dictionary<string, object> { {key, value} });
+    }
+
+    // alice hosts a lobby on the game's version and invites bob, who is then the one signed in.
+    static void Invite(string version)
+    {
+        OnlineTests.SignIn("alice", "alice-token");
+        JT7Friends.Call("POST", "/lobbies", new Dictionary<string, object> { {"mode", "Theater_Main"}, {"version", version}, {"address", "100.64.0.7"}, {"port", 7777} });
+        JT7Friends.Call("POST", "/friends/invite", new Dictionary<string, object> { {"username", "bob"} });
+        OnlineTests.SignIn("bob", "bob-token");
+    }
+
+    [Fact]
+    public void InviteIsAnnouncedOnceAndJoiningHandsTheLobbyToTheGame()
+    {
+        string place = Path.Combine(Path.GetTempPath(), "zallanex-pt-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(place, "QUABELOR"));
+        File.WriteAllText(Path.Combine(place, "Playtime_Multiplayer.exe"), "");
+        File.WriteAllText(Path.Combine(place, "QUABELOR", "release.json"), "{\"version\": \"1.2.0\"}");
+        InstallPlaces.Set("Project Playtime Multiplayer", place);
+        File.Delete(OnlineTests.SessionFile);
+        File.Delete(Request);
+        // The service starts once the window is up: the launcher hands what it fetches at start to its window.
+        LauncherForm form = GameTests.Launcher();
+        var status = (Label)typeof(LauncherForm).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        try {
+            using (new ServiceFixture()) {
+                As("alice", "/friends/add", "username", "bob");
+                As("bob", "/friends/add", "username", "alice");
+                Invite("1.2.0");
+                CheckInvites.Invoke(null, null);
+                Assert.True(OnlineTests.Pump(() => LastInvite.GetValue(null) != null));
+                var invite = (Dictionary<string, object>)LastInvite.GetValue(null);
+                Assert.Equal("alice", JT7Friends.Str(invite, "from"));
+                LastInvite.SetValue(null, null);
+                CheckInvites.Invoke(null, null);
+                OnlineTests.Pump(() => false, 2);
+                Assert.Null(LastInvite.GetValue(null));
+
+                JT7Friends.Join(invite);
+                Assert.True(OnlineTests.Pump(() => status.Text.Contains("Project Playtime Multiplayer")));
+                Assert.Contains("account=bob\naction=join\naddress=100.64.0.7\nport=7777\nhost=alice\n", File.ReadAllText(Request));
+
+                File.Delete(Request);
+                Invite("1.3.0");
+                JT7Friends.Join((Dictionary<string, object>)JT7Friends.List(JT7Friends.Call("GET", "/invites", null), "invites")[0]);
+                Assert.Equal("alice is on version 1.3.0 and you're on 1.2.0. Update both games in the launcher, then join.", status.Text);
+                Assert.False(File.Exists(Request));
+            }
+        } finally {
+            form.Close();
+        }
     }
 }
 
