@@ -26,6 +26,7 @@ class LauncherForm : Form {
   private List<ReleaseEntry> history;
   private SectionLabel logLabel;
   private string pendingUpdate;
+  private ContextMenuStrip lastMenu;
 
   [DllImport("dwmapi.dll")]
   private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int val, int size);
@@ -71,7 +72,9 @@ class LauncherForm : Form {
         ChangeLocation(tile);
     };
     language.Click += (sender, args) => {
-      var menu = new ContextMenuStrip {
+      if (lastMenu != null)
+        lastMenu.Dispose();
+      var menu = lastMenu = new ContextMenuStrip {
         Renderer = new ToyMenuRenderer(), Font = Theme.Mono(10f), ShowImageMargin = false,
         BackColor = Theme.Card, ForeColor = Theme.Ink
       };
@@ -339,7 +342,9 @@ class LauncherForm : Form {
 
   private void ShowMenu(Tile tile, Point at) {
     Game game = tile.Game;
-    var menu = new ContextMenuStrip {
+    if (lastMenu != null)
+      lastMenu.Dispose();
+    var menu = lastMenu = new ContextMenuStrip {
       Renderer = new ToyMenuRenderer(), Font = Theme.Mono(10f), ShowImageMargin = false,
       BackColor = Theme.Card, ForeColor = Theme.Ink
     };
