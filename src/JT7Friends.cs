@@ -26,7 +26,7 @@ static class JT7Friends
     /// <summary>
     /// Invites announced this session, keyed as "sender/creation time".
     /// </summary>
-    static readonly HashSet<string> told = new HashSet<string>();        // invites already announced this session
+    static readonly HashSet<string> told = new HashSet<string>();
     static Dictionary<string, object> lastInvite;
 
     internal static void Start(LauncherForm owner)
@@ -130,8 +130,8 @@ static class JT7Friends
             string message = null;
             try {
                 using (var reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8)) {
-                    var body2 = js.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>;
-                    if (body2 != null && body2.ContainsKey("error")) message = Convert.ToString(body2["error"]);
+                    var answer = js.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>;
+                    if (answer != null && answer.ContainsKey("error")) message = Convert.ToString(answer["error"]);
                 }
             } catch {}
             // A 401 always gets the sign-in message, whatever error text the server sent. That
@@ -200,7 +200,7 @@ static class JT7Friends
                 }));
                 // Only the first new invite is shown per poll. The next one is shown 20 seconds
                 // later, so balloons don't replace each other before they can be clicked.
-                break;                       // announce one invite at a time
+                break;
             }
         });
     }
@@ -234,7 +234,7 @@ static class JT7Friends
         ThreadPool.QueueUserWorkItem(delegate {
             try {
                 var result = Call("POST", "/lobbies/" + Str(lobby, "id") + "/join", null);
-                var llobby = result["lobby"] as Dictionary<string, object>;
+                var joined = result["lobby"] as Dictionary<string, object>;
                 // The name comes from a fresh read of the sign-in file. Call above has just
                 // succeeded with it, so s is not null unless the file changed in between.
                 string[] s = Session();
@@ -243,8 +243,8 @@ static class JT7Friends
                 // seconds, e.g. 1970-01-01 00:01:40 UTC gives 100.
                 File.WriteAllText(Path.Combine(Saved, "QUABELOR_online_request.txt"),
                     "account=" + s[0] + "\naction=join" +
-                    "\naddress=" + Str(llobby, "address") +
-                    "\nport=" + Str(llobby, "port") +
+                    "\naddress=" + Str(joined, "address") +
+                    "\nport=" + Str(joined, "port") +
                     "\nhost=" + host +
                     "\nat=" + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + "\n");
                 // dismiss the invite now that we're taking it

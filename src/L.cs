@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.IO;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 internal static class L
 {
@@ -52,8 +48,8 @@ internal static class L
 			} catch { }
 			// The two-letter name ignores region, so every Spanish or Portuguese regional culture
 			// maps to "es" or "pt". Any other language ends up as "en".
-			string same = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-			return current = Array.IndexOf(Codes, same) >= 0 ? same : "en";
+			string system = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+			return current = Array.IndexOf(Codes, system) >= 0 ? system : "en";
 		}
 		set {
 			// An unknown or null value becomes "en", and that is also what gets saved. Because

@@ -80,7 +80,7 @@ class LauncherForm : Form {
       };
       for (int i = 0; i < L.Codes.Length; i++) {
         string code = L.Codes[i];
-        var item = (ToolStripMenuItem)menu.Items.Add(L.Names[i], null, (s2, e2) => {
+        var item = (ToolStripMenuItem)menu.Items.Add(L.Names[i], null, (s, e) => {
           if (code == L.Lang)
             return;
           L.Lang = code;
